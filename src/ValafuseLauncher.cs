@@ -304,7 +304,7 @@ internal static class ValafuseLauncher {
   private static int activePort = 8765;
   private static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
   private static readonly object exitLock = new object();
-  private static readonly string WebView2DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valafuse", "WebView2");
+  internal static readonly string WebView2DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valafuse", "WebView2");
   private const string WebView2BootstrapperUrl = "https://go.microsoft.com/fwlink/p/?LinkId=2124703";
   private const string WebView2RuntimeClientGuid = "{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}";
   private const string SingleInstanceMutexName = "Global\\ValafuseDesktop";
