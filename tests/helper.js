@@ -110,4 +110,4 @@ function windowsWithText(text) {
   return xdotool('search', '--onlyvisible', '--name', '.').split('\n').filter(id => id && xdotool('getwindowname', id).includes(text));
 }
 
-module.exports = { repo, build, sleep, waitFor, read, start, pidsNaming, alive, prepare, launch, startLeague, endAll, xdotool, visibleWindow, windowsWithText };
+module.exports = { repo, sleep, waitFor, read, start, pidsNaming, alive, prepare, launch, startLeague, endAll, xdotool, visibleWindow, windowsWithText };
