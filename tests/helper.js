@@ -59,7 +59,8 @@ function prepare() {
   fs.mkdirSync(home);
   const env = { ...process.env, HOME: home, PATH: path.join(repo, 'stubs', 'bin') + ':' + process.env.PATH };
   const requests = path.join(home, '.local', 'share', 'Valafuse');
-  return { dir, app, home, env, requests, log: () => read(path.join(app, 'Valafuse-live.log')) };
+  const lockfile = path.join(home, 'Riot Games', 'League of Legends', 'lockfile');
+  return { dir, app, home, env, requests, lockfile, log: () => read(path.join(app, 'Valafuse-live.log')) };
 }
 
 function launch(run, env = {}) {
@@ -72,7 +73,7 @@ function startLeague(run, state) {
   const stateFile = path.join(run.dir, 'league-state.json');
   fs.writeFileSync(stateFile, JSON.stringify(state));
   const child = start('node', [path.join(repo, 'stubs', 'league.js'), stateFile], { env: run.env });
-  return waitFor(() => fs.existsSync(path.join(run.home, 'Riot Games', 'League of Legends', 'lockfile')) && child, 'the League stand-in');
+  return waitFor(() => fs.existsSync(run.lockfile) && child, 'the League stand-in');
 }
 
 async function endAll() {

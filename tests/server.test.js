@@ -75,7 +75,7 @@ test('server: the page, the folder bound, the League routes and the parent watch
   assert.match(JSON.parse(noGame.body).error, /404/);
 
   league.kill('SIGTERM');
-  await h.waitFor(() => !fs.existsSync(path.join(run.home, 'Riot Games', 'League of Legends', 'lockfile')), 'the lockfile to go');
+  await h.waitFor(() => !fs.existsSync(run.lockfile), 'the lockfile to go');
   const live = await get('/api/live');
   assert.strictEqual(live.status, 503);
   assert.strictEqual(JSON.parse(live.body).source, 'live-client');
