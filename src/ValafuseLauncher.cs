@@ -186,11 +186,15 @@ internal static class ValafuseLauncher {
       return true;
     if (IsValafuseAppWindowPresent())
       return true;
-    // A running launcher without a window gets its window reopened. This process waits for the
-    // port file so that it opens the right port.
+    // A running launcher without a window is asked to reopen it through the activate request file,
+    // which its main loop polls. A window opened here would close when this process exits.
     if (IsValafuseProcessRunning()) {
       WriteLog("app", "Process running without visible window — reopening");
-      OpenExistingAppFromPortFile();
+      try {
+        InitIpcBridge();
+        File.WriteAllText(activateRequestFile, "{}");
+      } catch {
+      }
       return true;
     }
     return false;
@@ -229,8 +233,8 @@ internal static class ValafuseLauncher {
   }
 
   /// <summary>
-  /// Swaps in a downloaded launcher. If the current exe cannot be deleted, the pending file stays
-  /// for the next start.
+  /// Swaps in a downloaded launcher. The running exe cannot be deleted, so it is moved aside to
+  /// Valafuse.exe.old first. If that fails, the pending file stays for the next start.
   /// </summary>
   private static void ApplyPendingLauncherUpdate() {
     try {
@@ -240,7 +244,9 @@ internal static class ValafuseLauncher {
         return;
       if (File.Exists(target)) {
         try {
-          File.Delete(target);
+          if (File.Exists(target + ".old"))
+            File.Delete(target + ".old");
+          File.Move(target, target + ".old");
         } catch {
           return;
         }
@@ -1066,9 +1072,9 @@ req.end();
       }
       string profileRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valafuse", "AppBrowser");
       Directory.CreateDirectory(profileRoot);
-      // The ValafuseDesktop argument marks the process so that the shutdown sweep can recognise
+      // The --ValafuseDesktop switch marks the process so that the shutdown sweep can recognise
       // and kill it later.
-      string options = "--app=\"" + url.Replace("\"", "%22") + "\" --window-size=" + width + "," + height + " --window-position=" + x + "," + y + " --user-data-dir=\"" + profileRoot + "\" --no-first-run --disable-session-crashed-bubble --disable-features=TranslateUI ValafuseDesktop";
+      string options = "--app=\"" + url.Replace("\"", "%22") + "\" --window-size=" + width + "," + height + " --window-position=" + x + "," + y + " --user-data-dir=\"" + profileRoot + "\" --no-first-run --disable-session-crashed-bubble --disable-features=TranslateUI --ValafuseDesktop";
       var psi = new ProcessStartInfo {
         FileName = browserExe,
         Arguments = options,
