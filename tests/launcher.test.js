@@ -63,10 +63,13 @@ test('stale cleanup: an orphaned server and a stale port file are gone at start'
   const run = h.prepare();
   fs.writeFileSync(portFile(run), '8790');
   const orphan = h.start('node', [path.join(run.app, 'server.js'), '8765'], { cwd: run.app });
+  // Outside the port range only the sweep for orphaned servers can end this one.
+  const outOfRange = h.start('node', [path.join(run.app, 'server.js'), '8800'], { cwd: run.app });
   await h.waitFor(() => fetch('http://127.0.0.1:8765/valafuse.html').then(() => true, () => false), 'the orphan');
   h.launch(run);
   await h.waitFor(() => run.log().includes('Node server started'), 'the server');
   assert.ok(!h.alive(orphan.pid), 'the orphan still runs');
+  assert.ok(!h.alive(outOfRange.pid), 'the orphan outside the port range still runs');
   assert.match(run.log(), /Node server started on 8765/);
   assert.strictEqual(h.read(portFile(run)), '8765');
 });
