@@ -45,7 +45,8 @@ test('startup failure: server.js missing shows the server message box', async ()
   h.launch(run);
   await h.waitFor(() => run.log().includes('[app-crash]'), 'app-crash in the log');
   const box = await h.waitFor(() => h.visibleWindow('Valafuse'), 'the message box');
-  assert.match(windowText(box).replace(/\s+/g, ' '), /Valafuse could not start the local app server/);
+  // The box may be mapped before its text is painted.
+  await h.waitFor(() => /Valafuse could not start the local app server/.test(windowText(box).replace(/\s+/g, ' ')), 'the server message in the box');
   assert.ok(!fs.existsSync(portFile(run)));
 });
 
