@@ -431,8 +431,7 @@ internal static class ValafuseLauncher {
 
   private static bool TryKillValafusePortOwner(int port) {
     bool killedAny = false;
-    IEnumerable<int> pids = GetListeningProcessIds(port);
-    foreach (int pid in pids) {
+    foreach (int pid in GetListeningProcessIds(port)) {
       if (!IsValafuseRelatedProcess(pid))
         continue;
       ForceKillProcessTree(pid);
@@ -462,8 +461,7 @@ internal static class ValafuseLauncher {
       // The output is read to the end before waiting, so a full pipe cannot block netstat.
       p.WaitForExit(3000);
       string suffix = ":" + port;
-      foreach (string rawLine in output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)) {
-        string line = rawLine;
+      foreach (string line in output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)) {
         if (line.IndexOf("LISTENING", StringComparison.OrdinalIgnoreCase) < 0)
           continue;
         if (line.IndexOf(suffix, StringComparison.Ordinal) < 0)
