@@ -335,7 +335,7 @@ internal static class ValafuseLauncher {
     serverProcess = new Process();
     serverProcess.StartInfo = new ProcessStartInfo {
       FileName = nodeExe,
-      Arguments = Q(script) + " " + activePort,
+      Arguments = QuoteArgument(script) + " " + activePort,
       WorkingDirectory = Root,
       UseShellExecute = false,
       CreateNoWindow = true,
@@ -690,7 +690,7 @@ internal static class ValafuseLauncher {
     string helper = EnsureNodeHelper();
     var psi = new ProcessStartInfo {
       FileName = nodeExe,
-      Arguments = Q(helper),
+      Arguments = QuoteArgument(helper),
       UseShellExecute = false,
       CreateNoWindow = true,
       RedirectStandardOutput = true,
@@ -836,7 +836,7 @@ req.end();
   /// <summary>
   /// Quotes a value as a single command-line argument by escaping backslashes and double quotes.
   /// </summary>
-  private static string Q(string value) {
+  private static string QuoteArgument(string value) {
     return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
   }
 
