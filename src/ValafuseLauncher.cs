@@ -307,7 +307,7 @@ internal static class ValafuseLauncher {
     }
   }
 
-  private static int activePort = 8765;
+  private static int activePort = PortRangeStart;
   private static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
   private static readonly object exitLock = new object();
   internal static readonly string WebView2DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valafuse", "WebView2");
