@@ -19,7 +19,6 @@ using Microsoft.Win32;
 
 internal static class ValafuseLauncher {
   [DllImport("user32.dll")]
-
   private static extern bool EnumWindows(EnumWindowsProc lpEnumFunc, IntPtr lParam);
 
   [DllImport("user32.dll", CharSet = CharSet.Unicode)]
@@ -87,7 +86,7 @@ internal static class ValafuseLauncher {
         return;
       }
       WriteLog("app", "Starting Valafuse v4-no-startup-kill");
-            EnableProcessDpiAwareness();
+      EnableProcessDpiAwareness();
       Application.EnableVisualStyles();
       Application.SetCompatibleTextRenderingDefault(false);
       InitIpcBridge();
