@@ -85,7 +85,7 @@ internal static class ValafuseLauncher {
         cleanedUp = true;
         return;
       }
-      WriteLog("app", "Starting Valafuse v4-no-startup-kill");
+      WriteLog("app", "Starting Valafuse");
       EnableProcessDpiAwareness();
       Application.EnableVisualStyles();
       Application.SetCompatibleTextRenderingDefault(false);
