@@ -287,8 +287,7 @@ internal static class ValafuseLauncher {
         File.Delete(openExternalRequestFile);
       } catch {
       }
-      var ser = new JavaScriptSerializer();
-      var envelope = ser.DeserializeObject(text) as Dictionary<string, object>;
+      var envelope = new JavaScriptSerializer().DeserializeObject(text) as Dictionary<string, object>;
       string target = Convert.ToString(envelope != null && envelope.ContainsKey("url") ? envelope["url"] : "").Trim();
       // Only http and https URLs are passed to the shell. Anything else is logged and ignored.
       if (!target.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !target.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) {
@@ -1072,13 +1071,12 @@ req.end();
       // The --ValafuseDesktop switch marks the process so that the shutdown sweep can recognise
       // and kill it later.
       string options = "--app=\"" + url.Replace("\"", "%22") + "\" --window-size=" + width + "," + height + " --window-position=" + x + "," + y + " --user-data-dir=\"" + profileRoot + "\" --no-first-run --disable-session-crashed-bubble --disable-features=TranslateUI --ValafuseDesktop";
-      var psi = new ProcessStartInfo {
+      var process = new Process();
+      process.StartInfo = new ProcessStartInfo {
         FileName = browserExe,
         Arguments = options,
         UseShellExecute = false
       };
-      var process = new Process();
-      process.StartInfo = psi;
       process.Start();
       TrackLaunchedBrowser(process);
       return true;
