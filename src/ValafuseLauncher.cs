@@ -1304,7 +1304,7 @@ req.end();
   /// Accepts only visible windows whose title contains Valafuse, whose title does not contain
   /// "Codex", and whose owning process name contains Valafuse.
   /// </summary>
-  private static bool IsValafuseBrowserWindow(IntPtr hWnd) {
+  private static bool IsValafuseAppWindow(IntPtr hWnd) {
     if (!IsWindowVisible(hWnd))
       return false;
     StringBuilder sb = new StringBuilder(256);
@@ -1353,7 +1353,7 @@ req.end();
     IntPtr found = IntPtr.Zero;
     // Returning false from the callback stops EnumWindows at the first match.
     EnumWindows((hWnd, lParam) => {
-      if (!IsValafuseBrowserWindow(hWnd))
+      if (!IsValafuseAppWindow(hWnd))
         return true;
       found = hWnd;
       return false;
@@ -1370,7 +1370,7 @@ req.end();
   private static bool HasVisibleValafuseAppWindow() {
     bool found = false;
     EnumWindows((hWnd, lParam) => {
-      if (!IsValafuseBrowserWindow(hWnd))
+      if (!IsValafuseAppWindow(hWnd))
         return true;
       found = true;
       return false;
